@@ -183,13 +183,13 @@ public sealed class BackupRunner
     }
 
     /// <summary>
-    /// Without a probe, both sides report Unavailable and nothing is captured.
+    /// Without a probe, both sides report Weak and nothing is captured.
     /// </summary>
     private (DriveIdentityComparison Source, DriveIdentityComparison Destination) CompareIdentities(BackupTaskConfig task)
     {
         if (_identityProbe is null)
         {
-            return (DriveIdentityComparison.Unavailable, DriveIdentityComparison.Unavailable);
+            return (DriveIdentityComparison.Weak, DriveIdentityComparison.Weak);
         }
 
         var source = CompareOrCapture(task.Source.LocalPath, task.Source.Identity, id => task.Source.Identity = id);
@@ -205,16 +205,16 @@ public sealed class BackupRunner
         var current = _identityProbe!.GetIdentity(path);
         if (current is null)
         {
-            return DriveIdentityComparison.Unavailable;
+            return DriveIdentityComparison.Weak;
         }
 
         // On the first sighting, the identity is given a confidence and stored, but it reports
-        // Unavailable because there is nothing yet to compare against.
+        // Weak because there is nothing yet to compare against.
         if (stored is null)
         {
             current.Confidence = DriveIdentity.ComputeConfidence(current);
             capture(current);
-            return DriveIdentityComparison.Unavailable;
+            return DriveIdentityComparison.Weak;
         }
 
         return DriveIdentity.Compare(stored, current);

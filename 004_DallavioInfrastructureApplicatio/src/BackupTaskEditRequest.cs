@@ -22,7 +22,7 @@ public sealed class BackupTaskEditRequest
     /// <summary>
     /// When the request leaves it unset, a missed run waits for the next scheduled time.
     /// </summary>
-    public MissedRunPolicy MissedRunPolicy { get; init; } = MissedRunPolicy.SkipUntilNextRun;
+    public MissedRunPolicy MissedRunPolicy { get; init; } = MissedRunPolicy.SkipUntilNextSchedule;
 
     public List<BackupExclusion> Exclusions { get; init; } = new();
 }

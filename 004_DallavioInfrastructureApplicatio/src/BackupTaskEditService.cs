@@ -43,7 +43,7 @@ public static class BackupTaskEditService
         // The anchor is reset when the schedule's shape changes or was never set; e.g. switching
         // Daily 02:00 to Daily 03:00 re-anchors at nowUtc, while editing only the name keeps the
         // old anchor.
-        if (target.Schedule.Mode != ScheduleMode.Disabled
+        if (target.Schedule.Mode != ScheduleMode.None
             && (ScheduleSignature(target.Schedule) != originalScheduleSignature || target.Schedule.AnchorUtc is null))
         {
             target.Schedule.AnchorUtc = nowUtc;
@@ -153,7 +153,7 @@ public static class BackupTaskEditService
         target.Schedule.DaysOfWeek = request.ScheduleMode == ScheduleMode.Weekly
             ? request.DaysOfWeek.Distinct().OrderBy(d => d).ToList()
             : [];
-        if (target.Schedule.Mode == ScheduleMode.Disabled)
+        if (target.Schedule.Mode == ScheduleMode.None)
         {
             target.Schedule.AnchorUtc = null;
         }
@@ -210,7 +210,7 @@ public static class BackupTaskEditService
         // also returns true.
         return report.Issues
             .Where(i => i.Severity == PreflightSeverity.Block)
-            .All(i => i.Code == PreflightCode.NestedBackupLocation);
+            .All(i => i.Code == PreflightCode.CrossTaskDestinationOverlap);
     }
 
     private static HashSet<Guid> FindDestinationContainerTaskIds(
@@ -331,7 +331,7 @@ public static class BackupTaskEditService
         target.LastSuccessfulFileCount = null;
         target.LastSuccessfulTotalBytes = null;
         target.BaselineCompletedAt = null;
-        target.LastStatus = BackupRunStatus.Unknown;
+        target.LastStatus = BackupRunStatus.NeverRun;
     }
 
     private static bool PathsEquivalent(string left, string right)

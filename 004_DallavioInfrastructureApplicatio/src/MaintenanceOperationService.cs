@@ -55,7 +55,7 @@ public sealed class MaintenanceOperationService
     {
         var operationId = Guid.NewGuid();
         var startedAt = _clock();
-        Report(progress, MaintenanceProgressPhase.Preparing, requested.Count);
+        Report(progress, MaintenanceProgressPhase.Validating, requested.Count);
         // Safety is checked before any scan, so a mismatched drive is never scanned or written to;
         // the caller gets the stored document unchanged.
         var safety = ValidateSafety(task, allTasks);
@@ -98,7 +98,7 @@ public sealed class MaintenanceOperationService
             // The current item replaces the requested one so the engine sees fresh sizes and
             // status; requests no longer listed are reported, not deleted.
             if (currentItems.TryGetValue(ItemKey(item), out var current0)) pending.Add(current0);
-            else result.Items.Add(new(item.RelativePath, MaintenanceDeleteOutcome.NotInCurrentSnapshot));
+            else result.Items.Add(new(item.RelativePath, MaintenanceDeleteOutcome.SkippedNoLongerPending));
         }
         Report(progress, MaintenanceProgressPhase.Deleting, requested.Count, pending.Count);
         if (pending.Count > 0)
@@ -116,7 +116,7 @@ public sealed class MaintenanceOperationService
         current.GeneratedAtUtc = _clock();
         _store.Save(task.Id, current);
         WriteLog(operationId, task, startedAt, requested.Count, result, null);
-        Report(progress, MaintenanceProgressPhase.Completed, requested.Count, pending.Count, result.Items.Count, result);
+        Report(progress, MaintenanceProgressPhase.Finished, requested.Count, pending.Count, result.Items.Count, result);
         return new() { DeleteResult = result, Document = current };
     }
 
@@ -129,7 +129,7 @@ public sealed class MaintenanceOperationService
         // Adoption runs the same safety gate as deletion, before any scan.
         var safety = ValidateSafety(task, allTasks);
         if (safety is not null) return new() { Document = _store.Load(task.Id), Message = safety };
-        Report(progress, MaintenanceProgressPhase.Preparing, 0);
+        Report(progress, MaintenanceProgressPhase.Validating, 0);
         var source = await _scanner.ScanAsync(task, cancellationToken).ConfigureAwait(false);
         var destination = await _providerFactory(task.Destination.LocalPath).ScanAsync(cancellationToken).ConfigureAwait(false);
         // A partial scan would record an incomplete baseline, so adoption needs both scans
@@ -141,13 +141,13 @@ public sealed class MaintenanceOperationService
             return new() { Document = _store.Load(task.Id), Message = "The backup folder is empty; adoption is not required." };
         var generatedAt = _clock();
         var plan = new ChangePlanBuilder(ChangeDetectionOptions.Default, new ExclusionMatcher(task.Exclusions)).Build(source, destination);
-        var items = new MaintenanceListBuilder().Build(task.Id, plan, generatedAt, MaintenanceReason.AdoptedExistingBackup);
+        var items = new MaintenanceListBuilder().Build(task.Id, plan, generatedAt, MaintenanceReason.PreExistingDestinationContent);
         var document = new MaintenanceDocument { LastScanComplete = true, RequiresBaselineAdoption = false, GeneratedAtUtc = generatedAt, Items = items };
         _store.Save(task.Id, document);
         // Only the in-memory task is changed; the caller must save the task list to keep the
         // baseline.
         task.BaselineCompletedAt = generatedAt;
-        Report(progress, MaintenanceProgressPhase.Completed, 0);
+        Report(progress, MaintenanceProgressPhase.Finished, 0);
         return new() { Adopted = true, Document = document };
     }
 
@@ -157,7 +157,7 @@ public sealed class MaintenanceOperationService
     /// </summary>
     private string? ValidateSafety(BackupTaskConfig task, IReadOnlyList<BackupTaskConfig> allTasks)
     {
-        var pathIssue = PathPreflight.Validate(task, allTasks).Issues.FirstOrDefault(i => i.Severity == PreflightSeverity.Error);
+        var pathIssue = PathPreflight.Validate(task, allTasks).Issues.FirstOrDefault(i => i.Severity == PreflightSeverity.Block);
         if (pathIssue is not null) return pathIssue.Message;
         if (_identityProbe is null) return null;
         var source = DriveIdentity.Compare(task.Source.Identity, _identityProbe.GetIdentity(task.Source.LocalPath));

@@ -292,12 +292,12 @@ namespace Dallavio.App.Views
                 MaintenanceProgressPhase.Refreshing =>
                     "Refreshing the current source and backup state...",
                 MaintenanceProgressPhase.Validating =>
-                    $"Validating {progress.TotalCount:N0} selected items...",
+                    $"Validating {progress.RequestedCount:N0} selected items...",
                 MaintenanceProgressPhase.Deleting =>
                     $"Deleting {progress.CompletedCount:N0} / {progress.TotalCount:N0}{currentItem}",
                 MaintenanceProgressPhase.Saving =>
                     "Saving the maintenance result...",
-                MaintenanceProgressPhase.Complete =>
+                MaintenanceProgressPhase.Finished =>
                     $"Finished: deleted {progress.DeletedCount:N0}, skipped {progress.SkippedCount:N0}.",
                 _ => progress.Phase.ToString()
             };

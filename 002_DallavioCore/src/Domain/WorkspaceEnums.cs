@@ -20,6 +20,7 @@ public enum BackupRunStatus
     NeverRun,
     Queued,
     Running,
+    Cancelling,
     Succeeded,
     PartialSuccess,
     Failed,
@@ -31,6 +32,7 @@ public enum BackupRunStatus
     DestinationIdentityMismatch,
     NeedsReview,
     Skipped,
+    Blocked,
 }
 
 public enum MissedRunPolicy

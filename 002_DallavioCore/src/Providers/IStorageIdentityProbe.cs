@@ -5,5 +5,5 @@ public interface IStorageIdentityProbe
     /// <summary>
     /// Reads label, serial and drive type for a root path.
     /// </summary>
-    Domain.StorageLocationIdentity GetIdentity(string rootPath);
+    Domain.StorageLocationIdentity? GetIdentity(string rootPath);
 }

@@ -12,7 +12,7 @@ public static class ScheduleCalculator
     {
         // Manual schedules and schedules with no time never yield an occurrence, so IsDue is
         // always false for them.
-        if (schedule.Mode == ScheduleMode.Manual || schedule.TimeOfDay is null)
+        if (schedule.Mode == ScheduleMode.None || schedule.TimeOfDay is null)
         {
             return null;
         }
@@ -62,6 +62,45 @@ public static class ScheduleCalculator
 
         // A run at exactly the slot time counts as covering it, so the task is not due.
         return lastRunUtc < mostRecent;
+    }
+
+    /// <summary>
+    /// Due runs in the order of the states. A slot before the schedule's anchor is never due; on the
+    /// startup pass a due slot was missed while the program was closed, so it runs only where the
+    /// task's flag and missed-run policy agree.
+    /// </summary>
+    public static List<DueRun> GetDueTasks(
+        IEnumerable<ScheduledTaskState> states,
+        DateTimeOffset nowUtc,
+        TimeZoneInfo timeZone,
+        bool isAppStartup)
+    {
+        var due = new List<DueRun>();
+        foreach (var state in states)
+        {
+            var task = state.Task;
+            if (!task.Enabled)
+            {
+                continue;
+            }
+
+            var lastRun = LaterOf(state.LastRunUtc, task.Schedule.AnchorUtc);
+            if (!IsDue(task.Schedule, lastRun, nowUtc, timeZone))
+            {
+                continue;
+            }
+
+            if (!isAppStartup)
+            {
+                due.Add(new DueRun(task.Id, IsCatchUp: false));
+            }
+            else if (ShouldRunMissedAtStartup(task))
+            {
+                due.Add(new DueRun(task.Id, IsCatchUp: true));
+            }
+        }
+
+        return due;
     }
 
     private static DateTimeOffset? LaterOf(DateTimeOffset? left, DateTimeOffset? right)

@@ -220,7 +220,7 @@ public sealed class LocalFolderProvider : IBackupDestinationProvider
             {
                 return new DestinationScanResult
                 {
-                    Status = ScanStatus.NeedsSetup
+                    Status = ScanStatus.RootMissing
                 };
             }
 
@@ -233,7 +233,7 @@ public sealed class LocalFolderProvider : IBackupDestinationProvider
                 // read through a link.
                 return new DestinationScanResult
                 {
-                    Status = ScanStatus.PartiallyCompleted
+                    Status = ScanStatus.Incomplete
                 };
             }
 
@@ -242,7 +242,7 @@ public sealed class LocalFolderProvider : IBackupDestinationProvider
 
             return new DestinationScanResult
             {
-                Status = incomplete ? ScanStatus.PartiallyCompleted : ScanStatus.Completed,
+                Status = incomplete ? ScanStatus.Incomplete : ScanStatus.Complete,
                 Items = items
             };
         }, cancellationToken);
@@ -350,7 +350,7 @@ public sealed class LocalFolderProvider : IBackupDestinationProvider
                     items.Add(new ScannedItem
                     {
                         RelativePath = _resolver.ToRelativeKey(entry),
-                        Kind = MaintenanceItemKind.Directory
+                        Kind = MaintenanceItemKind.Folder
                     });
 
                     // The linked directory is still listed, so it can be deleted as an entry, but

@@ -19,22 +19,22 @@ public sealed class LocalSourceScanner : ISourceScanner
         string rootFull;
         try
         {
-            // A malformed configured path becomes Inaccessible instead of an exception.
+            // A malformed configured path becomes RootMissing instead of an exception.
             rootFull = Path.GetFullPath(sourcePath);
         }
         catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException)
         {
-            return new SourceScanResult { Status = ScanStatus.Inaccessible };
+            return new SourceScanResult { Status = ScanStatus.RootMissing };
         }
 
         if (!Directory.Exists(rootFull))
-            return new SourceScanResult { Status = ScanStatus.Inaccessible };
+            return new SourceScanResult { Status = ScanStatus.RootMissing };
 
         // A link anywhere above or at the root makes the whole tree unreadable; the empty string
         // stands for the root itself.
         if (PhysicalPathSafety.ContainsReparsePointInExistingAncestors(rootFull))
         {
-            return new SourceScanResult { Status = ScanStatus.PartiallyReadable, UnreadablePaths = [""] };
+            return new SourceScanResult { Status = ScanStatus.Incomplete, UnreadablePaths = [""] };
         }
 
         var matcher = new ExclusionMatcher(task.Exclusions);
@@ -60,7 +60,7 @@ public sealed class LocalSourceScanner : ISourceScanner
 
         return new SourceScanResult
         {
-            Status = unreadable.Count > 0 ? ScanStatus.PartiallyReadable : ScanStatus.Ok,
+            Status = unreadable.Count > 0 ? ScanStatus.Incomplete : ScanStatus.Complete,
             Items = items,
             UnreadablePaths = unreadable,
             TotalFileCount = files,
@@ -130,7 +130,7 @@ public sealed class LocalSourceScanner : ISourceScanner
                     state.Items.Add(new ScannedItem
                     {
                         RelativePath = rel,
-                        Kind = isDir ? MaintenanceItemKind.Directory : MaintenanceItemKind.File,
+                        Kind = isDir ? MaintenanceItemKind.Folder : MaintenanceItemKind.File,
                         Skipped = true,
                         Note = "ReparsePointSkipped",
                     });
@@ -155,7 +155,7 @@ public sealed class LocalSourceScanner : ISourceScanner
                         state.Items.Add(new ScannedItem
                         {
                             RelativePath = rel,
-                            Kind = MaintenanceItemKind.Directory,
+                            Kind = MaintenanceItemKind.Folder,
                             SizeBytes = 0,
                         });
                         anyChild = true;
