@@ -15,14 +15,12 @@ public sealed class MainViewModel : INotifyPropertyChanged
     public MainViewModel(AppServices services, UiSettingsStore settingsStore)
     {
         Services = services;
-        SettingsStore = settingsStore;
         RecoveryModeMessage = services.RecoveryMode ? Strings.RecoveryModeMessage : "";
         RefreshTasks();
         RefreshSchedulerState();
     }
 
     public AppServices Services { get; }
-    public UiSettingsStore SettingsStore { get; }
     public ObservableCollection<TaskRowViewModel> Tasks { get; } = [];
 
     /// <summary>
