@@ -27,6 +27,7 @@ namespace Dallavio.App
         private DispatcherTimer? _schedulerTimer;
         private readonly SingleInstanceGuard _instanceGuard = new();
         private int _runDueActive;
+        private readonly DateTimeOffset _startedAtUtc = DateTimeOffset.UtcNow;
 
         protected override void OnStartup(StartupEventArgs e)
         {
@@ -75,6 +76,7 @@ namespace Dallavio.App
             {
                 _services.SchedulerPaused = true;
                 _mainViewModel.RefreshSchedulerState();
+                RefreshTrayPauseText();
                 return;
             }
 
@@ -255,7 +257,11 @@ namespace Dallavio.App
                 return;
             }
 
-            var states = _services.Tasks.ConvertAll(t => new ScheduledTaskState(t, t.LastFinishedAt));
+            // After startup a pass counts from the later of the last run and the start, so a slot
+            // missed while the program was closed stays the startup pass's alone.
+            var states = _services.Tasks.ConvertAll(t => new ScheduledTaskState(
+                t,
+                isAppStartup || t.LastFinishedAt > _startedAtUtc ? t.LastFinishedAt : _startedAtUtc));
             var due = ScheduleCalculator.GetDueTasks(
                 states,
                 DateTimeOffset.UtcNow,

@@ -71,12 +71,13 @@ public sealed class MainViewModel : INotifyPropertyChanged
             return;
         }
 
-        var row = FindRow(task);
-        row?.ShowProgress(BackupRunStatus.Running.ToString());
+        // The row is looked up by id at each report, because RefreshTasks may replace the rows
+        // during the run.
+        FindRow(task)?.ShowProgress(BackupRunStatus.Running.ToString());
         try
         {
             // Created on the dispatcher, so the reports arrive on the UI thread.
-            var progress = new Progress<BackupProgress>(p => row?.ShowProgress(Describe(p)));
+            var progress = new Progress<BackupProgress>(p => FindRow(task)?.ShowProgress(Describe(p)));
             var summary = await Services.RunAsync(task, scheduled, progress);
             // Null means the task was already busy and this run did not start.
             if (summary is not null)
@@ -92,7 +93,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
         }
         finally
         {
-            row?.ShowProgress(null);
+            FindRow(task)?.ShowProgress(null);
         }
     }
 
