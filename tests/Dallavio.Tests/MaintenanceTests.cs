@@ -104,6 +104,9 @@ public sealed class MaintenanceTests : IDisposable
     public async Task DeleteEngineChecksEachItemAgainstTheCurrentSourceAndDestination()
     {
         var engine = new MaintenanceDeleteService(new LocalFolderProvider(_temp.Combine("dst")), new LocalSourceFileReader(_temp.Combine("src")));
+        // A source folder that is now a link does not hold the old backup's file.
+        Directory.CreateSymbolicLink(_temp.Combine("src", "linked"), Directory.CreateDirectory(_temp.Combine("elsewhere")).FullName);
+        _temp.WriteFile(@"dst\linked\old.txt", "old");
         MaintenanceItem Item(string path, long size, MaintenanceItemStatus status = MaintenanceItemStatus.Pending)
             => new() { RelativePath = path, Kind = MaintenanceItemKind.File, SizeBytes = size, Status = status };
         var items = new[]
@@ -114,6 +117,7 @@ public sealed class MaintenanceTests : IDisposable
             Item("gone.txt", 5, MaintenanceItemStatus.Ignored),
             Item(@"..\escape.txt", 1),
             Item("gone.txt", 5),
+            Item(@"linked\old.txt", 3),
         };
 
         var result = await engine.DeleteAsync(items, confirmed: true, scanComplete: true, null, default);
@@ -125,6 +129,7 @@ public sealed class MaintenanceTests : IDisposable
                 MaintenanceDeleteOutcome.SkippedSubtreeChanged,
                 MaintenanceDeleteOutcome.SkippedNoLongerPending,
                 MaintenanceDeleteOutcome.SkippedInvalidPath,
+                MaintenanceDeleteOutcome.Deleted,
                 MaintenanceDeleteOutcome.Deleted,
             ],
             result.Items.Select(i => i.Outcome));

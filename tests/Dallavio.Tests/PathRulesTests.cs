@@ -7,16 +7,17 @@ namespace Dallavio.Tests;
 public class PathRulesTests
 {
     [Theory]
-    [InlineData(@"D:\Docs", "D:", "Docs")]
-    [InlineData(@"d:/Docs\", "D:", "Docs")]
-    [InlineData(@"D:\", "D:", "")]
-    [InlineData(@"\\Server\Share\Docs", "unc:server:share", "Docs")]
-    [InlineData(@"//server/SHARE", "unc:server:share", "")]
-    public void TryParseAbsolute_AcceptsDriveAndUncPaths(string raw, string rootKey, string segments)
+    [InlineData(@"D:\Docs", "D:", "Docs", @"D:\Docs")]
+    [InlineData(@"d:/Docs\", "D:", "Docs", @"d:\Docs")]
+    [InlineData(@"D:\", "D:", "", "D:")]
+    [InlineData(@"\\Server\Share\Docs\Sub", "unc:server:share", @"Docs\Sub", @"\\Server\Share\Docs\Sub")]
+    [InlineData(@"//server/SHARE", "unc:server:share", "", "//server/SHARE")]
+    public void TryParseAbsolute_AcceptsDriveAndUncPaths(string raw, string rootKey, string segments, string display)
     {
         Assert.True(WindowsPath.TryParseAbsolute(raw, out var path, out var error), error);
         Assert.Equal(rootKey, path.RootKey);
         Assert.Equal(segments, string.Join('\\', path.Segments));
+        Assert.Equal(display, path.Display);
     }
 
     [Fact]

@@ -72,9 +72,17 @@ public sealed class AppServices : IDisposable
     }
 
     /// <summary>
-    /// Does nothing when the task is not running.
+    /// Does nothing when the task is not running, or when its operation has just released its
+    /// cancellation source.
     /// </summary>
-    public void Stop(Guid taskId) { if (_running.TryGetValue(taskId, out var cts)) cts.Cancel(); }
+    public void Stop(Guid taskId)
+    {
+        if (_running.TryGetValue(taskId, out var cts))
+        {
+            try { cts.Cancel(); }
+            catch (ObjectDisposedException) { }
+        }
+    }
     public MaintenanceDocument LoadMaintenance(Guid taskId) => _maintenanceStore.Load(taskId);
 
     public async Task<MaintenanceDocument> RefreshMaintenanceAsync(

@@ -41,7 +41,7 @@ public sealed class NormalizedPath
     public string Display
         => Segments.Count == 0
             ? DisplayRoot
-            : DisplayRoot + string.Join('\\', Segments);
+            : DisplayRoot + (DisplayRoot.EndsWith('/') ? "" : "\\") + string.Join('\\', Segments);
 
     /// <summary>
     /// Stable comparison key: root key plus lower-cased segments. Use this (or

@@ -38,7 +38,7 @@ public sealed class LocalSourceFileReader : ISourceFileReader
         // Reports existence only; no size, time or attributes are read through a link, so Length
         // stays at its default.
         if (PhysicalPathSafety.ContainsReparsePointInExistingAncestors(full))
-            return new SourceFileState { Exists = true }; // present, but not statted through a reparse point
+            return Path.Exists(full) ? new SourceFileState { Exists = true } : SourceFileState.Missing; // not statted through a reparse point
 
         // Directories are checked first because File.Exists is false for them and they would
         // otherwise read as Missing.
