@@ -31,14 +31,14 @@ public sealed class ExclusionMatcher
                 case ExclusionKind.FilePath:
                     if (WindowsPath.TryNormalizeRelative(exclusion.Value, out var filePath, out _))
                     {
-                        _filePaths.Add(filePath!.ToLowerInvariant());
+                        _filePaths.Add(filePath.ToLowerInvariant());
                     }
 
                     break;
                 case ExclusionKind.FolderPath:
                     if (WindowsPath.TryNormalizeRelative(exclusion.Value, out var folderPath, out _))
                     {
-                        _folderPaths.Add(folderPath!.ToLowerInvariant());
+                        _folderPaths.Add(folderPath.ToLowerInvariant());
                     }
 
                     break;
@@ -123,10 +123,10 @@ public sealed class ExclusionMatcher
     /// </summary>
     private static Regex GlobToRegex(string glob)
     {
-        var escaped = new System.Text.StringBuilder("^");
+        var pattern = new System.Text.StringBuilder("^");
         foreach (var ch in glob)
         {
-            escaped.Append(ch switch
+            pattern.Append(ch switch
             {
                 '*' => "[^\\\\]*",
                 '?' => "[^\\\\]",
@@ -135,7 +135,7 @@ public sealed class ExclusionMatcher
             });
         }
 
-        escaped.Append('$');
-        return new Regex(escaped.ToString(), RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+        pattern.Append('$');
+        return new Regex(pattern.ToString(), RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
     }
 }

@@ -40,7 +40,7 @@ public static class UnityPreset
                 throw new ArgumentException("Invalid Unity project path: " + pathError, nameof(projectRootRelativePath));
             }
 
-            prefix = normalized! + "\\";
+            prefix = normalized + "\\";
         }
 
         // Returns FolderPath exclusions, not FolderNameAnyDepth, so a nested folder named "Build"

@@ -4,8 +4,7 @@ namespace Dallavio.Core.Planning;
 
 /// <summary>
 /// One folder or file in the comparison, with the reason for that classification.
-/// Items exist for every kind of change - applying them is a later phase; this phase
-/// only reports them.
+/// Items exist for every kind of change; the executor applies them.
 /// </summary>
 public sealed class BackupChangeItem
 {

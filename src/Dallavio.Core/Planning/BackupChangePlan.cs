@@ -56,8 +56,8 @@ public sealed class BackupChangePlan
     public long ExcludedCount { get; set; }
 
     /// <summary>
-    /// Two paths that normalize to the same destination key (the case-only
-    /// collision repair). The whole plan is ambiguous - no destructive work is planned.
+    /// Two paths that normalize to the same destination key (paths that differ only in
+    /// letter case). The whole plan is ambiguous - no destructive work is planned.
     /// </summary>
     public bool HasDestinationKeyCollision { get; set; }
 

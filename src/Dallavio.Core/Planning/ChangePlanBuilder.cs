@@ -112,7 +112,7 @@ public sealed class ChangePlanBuilder
             if (!destByKey.TryAdd(key, dest))
             {
                 // Collision: the destination tree holds two paths that normalize to
-                // the same key (the case-only-collision repair case). Not classified
+                // the same key (paths that differ only in letter case). Not classified
                 // further - no destructive work is planned on an ambiguous destination.
                 plan.HasDestinationKeyCollision = true;
             }
@@ -197,8 +197,8 @@ public sealed class ChangePlanBuilder
             }
 
             // A destination folder that is an ancestor of source items is not destination-only.
-            bool typeConflict = destItem.Kind == MaintenanceItemKind.Folder && sourceAncestorFolderKeys.Contains(key);
-            if (typeConflict)
+            bool isSourceAncestorFolder = destItem.Kind == MaintenanceItemKind.Folder && sourceAncestorFolderKeys.Contains(key);
+            if (isSourceAncestorFolder)
             {
                 continue;
             }

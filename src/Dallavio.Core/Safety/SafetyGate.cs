@@ -116,17 +116,17 @@ public static class SafetyGate
         var plan = input.Plan;
         var policy = input.Policy;
 
-        var byteThreshold = plan.UpdateBytes >= policy.SuspiciousChangeBytes;
-        var ratioThreshold = false;
+        var bytesOverThreshold = plan.UpdateBytes >= policy.SuspiciousChangeBytes;
+        var ratioOverThreshold = false;
         // The ratio applies only with a prior file count above zero and at least
         // SuspiciousChangeMinCount updates. For example, 300 updates against 1,000 files gives
         // 0.3.
         if (input.LastSuccessfulFileCount is > 0 and var files && plan.UpdateCount >= policy.SuspiciousChangeMinCount)
         {
-            ratioThreshold = (double)plan.UpdateCount / files >= policy.SuspiciousChangeRatio;
+            ratioOverThreshold = (double)plan.UpdateCount / files >= policy.SuspiciousChangeRatio;
         }
 
-        if (!byteThreshold && !ratioThreshold)
+        if (!bytesOverThreshold && !ratioOverThreshold)
         {
             return;
         }

@@ -20,13 +20,13 @@ public static class ScheduleCalculator
         var timeOfDay = schedule.TimeOfDay.Value;
         var nowLocal = TimeZoneInfo.ConvertTime(nowUtc, timeZone);
         // Day boundaries come from the given time zone, not from UTC.
-        var dateOnly = DateOnly.FromDateTime(nowLocal.DateTime);
+        var today = DateOnly.FromDateTime(nowLocal.DateTime);
 
         // Checks today and eight earlier days. A weekly slot whose time has not yet arrived today
         // is then still found a week back. Weekly with no days returns null.
         for (var offset = 0; offset <= 8; offset++)
         {
-            var candidateDate = dateOnly.AddDays(-offset);
+            var candidateDate = today.AddDays(-offset);
             if (!OccursOn(schedule, candidateDate))
             {
                 continue;
