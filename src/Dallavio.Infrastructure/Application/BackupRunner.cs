@@ -1,5 +1,6 @@
 using Dallavio.Core.Domain;
 using Dallavio.Core.Execution;
+using Dallavio.Core.Paths;
 using Dallavio.Core.Preflight;
 using Dallavio.Core.Progress;
 using Dallavio.Core.Providers;
@@ -63,13 +64,12 @@ public sealed class BackupRunner
                 // relative root to protect, and tasks whose destination strictly contains this one
                 // yield a null root.
                 var relationships = FindDestinationRelationships(task, allTasks);
-                // This set holds task ids, not paths, even though it is passed to preflight as
-                // protected relative roots.
-                var protectedRelativeRoots = relationships
+                // Preflight does not report these tasks as overlapping destinations.
+                var ignoredDestinationOverlapTaskIds = relationships
                     .Select(item => item.TaskId)
                     .ToHashSet();
 
-                var preflight = PathPreflight.Validate(task, allTasks, protectedRelativeRoots);
+                var preflight = PathPreflight.Validate(task, allTasks, ignoredDestinationOverlapTaskIds);
                 if (preflight.IsBlocked)
                 {
                     var blockedResult = CreatePreflightFailure(task, preflight, progress);
@@ -226,7 +226,7 @@ public sealed class BackupRunner
     {
         // A destination that is not an absolute path gives no relationships, so no folders are
         // protected.
-        if (!Core.Paths.WindowsPath.TryParseAbsolute(task.Destination.LocalPath, out var target, out _))
+        if (!WindowsPath.TryParseAbsolute(task.Destination.LocalPath, out var target, out _))
         {
             return Array.Empty<DestinationRelationship>();
         }
@@ -240,7 +240,7 @@ public sealed class BackupRunner
                 continue;
             }
 
-            if (!Core.Paths.WindowsPath.TryParseAbsolute(other.Destination.LocalPath, out var candidate, out _))
+            if (!WindowsPath.TryParseAbsolute(other.Destination.LocalPath, out var candidate, out _))
             {
                 continue;
             }
@@ -249,7 +249,7 @@ public sealed class BackupRunner
             {
                 // The relative root is the candidate's extra segments after the target's, so a
                 // target of D:\B and a candidate of D:\B\X\Y give X\Y.
-                if (Core.Paths.WindowsPath.TryNormalizeRelative(string.Join('\\', candidate.Segments.Skip(target.Segments.Count)), out var relative, out _))
+                if (WindowsPath.TryNormalizeRelative(string.Join('\\', candidate.Segments.Skip(target.Segments.Count)), out var relative, out _))
                 {
                     items.Add(new DestinationRelationship(other.Id, relative));
                 }

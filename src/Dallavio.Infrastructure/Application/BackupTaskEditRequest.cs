@@ -3,7 +3,7 @@ using Dallavio.Core.Preflight;
 
 namespace Dallavio.Infrastructure.Application;
 
-/// <summary>Non-GUI request shape for a future save flow that validates the selected destination-parent intent.</summary>
+/// <summary>Non-GUI request shape for the task editor's save flow that validates the selected destination-parent intent.</summary>
 public sealed class BackupTaskEditRequest
 {
     /// <summary>

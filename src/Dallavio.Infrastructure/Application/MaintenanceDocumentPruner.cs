@@ -1,3 +1,4 @@
+using Dallavio.Core.Domain;
 using Dallavio.Core.Maintenance;
 using Dallavio.Core.Paths;
 
@@ -19,7 +20,7 @@ public static class MaintenanceDocumentPruner
 
         foreach (var item in selected)
         {
-            if (item.Kind == Dallavio.Core.Domain.MaintenanceItemKind.Folder && deletedPaths.Contains(item.RelativePath))
+            if (item.Kind == MaintenanceItemKind.Folder && deletedPaths.Contains(item.RelativePath))
             {
                 deletedFolders.Add(item.RelativePath);
             }

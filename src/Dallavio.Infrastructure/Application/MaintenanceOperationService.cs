@@ -97,7 +97,7 @@ public sealed class MaintenanceOperationService
         {
             // The current item replaces the requested one so the engine sees fresh sizes and
             // status; requests no longer listed are reported, not deleted.
-            if (currentItems.TryGetValue(ItemKey(item), out var current0)) pending.Add(current0);
+            if (currentItems.TryGetValue(ItemKey(item), out var currentItem)) pending.Add(currentItem);
             else result.Items.Add(new(item.RelativePath, MaintenanceDeleteOutcome.SkippedNoLongerPending));
         }
         Report(progress, MaintenanceProgressPhase.Deleting, requested.Count, pending.Count);

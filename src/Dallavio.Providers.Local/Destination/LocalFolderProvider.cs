@@ -642,8 +642,7 @@ public sealed class LocalFolderProvider : IBackupDestinationProvider
             if (string.IsNullOrWhiteSpace(root))
                 return null;
 
-            var drive = new DriveInfo(root);
-            return drive.AvailableFreeSpace;
+            return new DriveInfo(root).AvailableFreeSpace;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
         {

@@ -175,7 +175,7 @@ public sealed class LocalSourceScanner : ISourceScanner
                             RelativePath = rel,
                             Kind = MaintenanceItemKind.File,
                             Skipped = true,
-                            Note = "CloudPlaceholderSkipped",
+                            Note = SourceScanner.CloudPlaceholderSkippedNote,
                         });
                         anyChild = true;
                         continue;
