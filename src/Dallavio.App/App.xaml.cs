@@ -136,7 +136,7 @@ namespace Dallavio.App
             bool changed = false;
             foreach (BackupTaskConfig task in services.Tasks)
             {
-                if (!Dallavio.Core.Scheduling.StartupRecovery.IsStale(task.LastStatus))
+                if (!StartupRecovery.IsStale(task.LastStatus))
                 {
                     continue;
                 }

@@ -92,10 +92,9 @@ public sealed class AppServices : IDisposable
         MaintenanceDocument? result = null;
         await RunMaintenanceOperationAsync(task.Id, cancellationToken, async ct =>
         {
-            var value = await Task.Run(
+            result = await Task.Run(
                 () => _maintenanceOperations.RefreshAsync(task, ct),
                 ct).ConfigureAwait(false);
-            result = value;
         }).ConfigureAwait(false);
 
         // A null result means the operation did not run, so it is reported as busy rather than
@@ -116,7 +115,7 @@ public sealed class AppServices : IDisposable
 
         await RunMaintenanceOperationAsync(task.Id, cancellationToken, async ct =>
         {
-            var value = await Task.Run(
+            result = await Task.Run(
                 () => _maintenanceOperations.DeleteAsync(
                     task,
                     taskSnapshot,
@@ -124,7 +123,6 @@ public sealed class AppServices : IDisposable
                     progress,
                     ct),
                 ct).ConfigureAwait(false);
-            result = value;
         }).ConfigureAwait(false);
 
         // When the delete did not run, the current stored document is returned with a busy message
@@ -149,14 +147,13 @@ public sealed class AppServices : IDisposable
 
         await RunMaintenanceOperationAsync(task.Id, cancellationToken, async ct =>
         {
-            var value = await Task.Run(
+            result = await Task.Run(
                 () => _maintenanceOperations.AdoptAsync(
                     task,
                     taskSnapshot,
                     progress,
                     ct),
                 ct).ConfigureAwait(false);
-            result = value;
 
             if (result.Adopted)
             {
